@@ -30,7 +30,7 @@ namespace CaltaNo.Universal.Bindings
 
             // A device with no readable preparsed data or no recognised axes never reports a moved
             // axis.
-            if (map.Axes.Count == 0 || map.PreparsedData == nint.Zero)
+            if (map.Axes.Count == 0 || map.PreparsedData == IntPtr.Zero)
                 return false;
 
             uint bestDelta = 0;
@@ -138,7 +138,7 @@ namespace CaltaNo.Universal.Bindings
                 var map = new DeviceAxisMap();
                 map.PreparsedData = HidInterop.GetPreparsedData(device);
 
-                if (map.PreparsedData == nint.Zero)
+                if (map.PreparsedData == IntPtr.Zero)
                     return map;
 
                 var caps = new HidInterop.HIDP_CAPS();
@@ -211,10 +211,10 @@ namespace CaltaNo.Universal.Bindings
 
             public void Dispose()
             {
-                if (PreparsedData != nint.Zero)
+                if (PreparsedData != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(PreparsedData);
-                    PreparsedData = nint.Zero;
+                    PreparsedData = IntPtr.Zero;
                 }
             }
         }

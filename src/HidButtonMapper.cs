@@ -95,7 +95,7 @@ namespace CaltaNo.Universal.Bindings
                 var map = new DeviceMap();
                 map.PreparsedData = HidInterop.GetPreparsedData(device);
 
-                if (map.PreparsedData == nint.Zero)
+                if (map.PreparsedData == IntPtr.Zero)
                 {
                     // Fallback identity map for usages 1 to 128, used when the device layout
                     // cannot be read.
@@ -204,10 +204,10 @@ namespace CaltaNo.Universal.Bindings
 
             public void Dispose()
             {
-                if (PreparsedData != nint.Zero)
+                if (PreparsedData != IntPtr.Zero)
                 {
                     Marshal.FreeHGlobal(PreparsedData);
-                    PreparsedData = nint.Zero;
+                    PreparsedData = IntPtr.Zero;
                 }
             }
         }

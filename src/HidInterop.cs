@@ -76,9 +76,9 @@ namespace CaltaNo.Universal.Bindings
         public static nint GetPreparsedData(nint device)
         {
             uint size = 0;
-            _ = GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, nint.Zero, ref size);
+            _ = GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, IntPtr.Zero, ref size);
             if (size == 0)
-                return nint.Zero;
+                return IntPtr.Zero;
 
             nint ptr = Marshal.AllocHGlobal((int)size);
             uint got = GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, ptr, ref size);
@@ -87,7 +87,7 @@ namespace CaltaNo.Universal.Bindings
             if (got == 0)
             {
                 Marshal.FreeHGlobal(ptr);
-                return nint.Zero;
+                return IntPtr.Zero;
             }
 
             return ptr;

@@ -1923,7 +1923,7 @@ public sealed class MainForm : Form
             using var response = await UpdateHttp.GetAsync(BindingLatestUrl);
             response.EnsureSuccessStatusCode();
 
-            await using var stream = await response.Content.ReadAsStreamAsync();
+            using var stream = await response.Content.ReadAsStreamAsync();
             var info = await JsonSerializer.DeserializeAsync<BindingUpdateInfo>(
                 stream,
                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
@@ -1996,7 +1996,7 @@ public sealed class MainForm : Form
 
             // CreateNew throws if the file appeared after GetAvailableDownloadPath chose the name,
             // rather than overwriting it.
-            await using (var fs = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var fs = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 await response.Content.CopyToAsync(fs);
             }

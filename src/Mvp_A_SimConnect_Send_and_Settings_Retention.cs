@@ -425,7 +425,6 @@ namespace CaltaNo.Universal.Bindings
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.SystemAware);
         }
     }
 
