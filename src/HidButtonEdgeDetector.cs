@@ -53,14 +53,15 @@ namespace CaltaNo.Universal.Bindings
                 if (!prev.Contains(i) && now.Contains(i))
                 {
                     button = i;
-                    // State is updated on every path, so an edge is reported once and not again on
-                    // the next identical report.
+                    // State is updated when a press is reported, so it is reported once and not
+                    // again on the next identical report.
                     _prevDown[device] = now;
                     return true;
                 }
             }
 
-            _prevDown[device] = now;
+            // With no press the state is left for TryDetectButtonUp, which the caller runs next on
+            // the same report; updating it here would hide every release from it.
             return false;
         }
 

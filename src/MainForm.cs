@@ -1920,7 +1920,7 @@ public sealed class MainForm : Form
         updateCheckRunning = true;
         try
         {
-            using var response = await UpdateHttp.GetAsync(BindingLatestUrl);
+            using var response = await UpdateHttp.GetAsync(Environment.GetEnvironmentVariable("CALTANO_UPDATE_URL") ?? BindingLatestUrl);
             response.EnsureSuccessStatusCode();
 
             using var stream = await response.Content.ReadAsStreamAsync();

@@ -143,8 +143,8 @@ namespace CaltaNo.Universal.Bindings
         }
 
         /// <summary>
-        /// Drains pending simulator messages. It does nothing when disconnected, and exceptions are
-        /// swallowed.
+        /// Drains pending simulator messages. It does nothing when disconnected; an exception is
+        /// swallowed and leaves the bridge disconnected.
         /// </summary>
         public void ReceiveMessage()
         {
@@ -156,7 +156,9 @@ namespace CaltaNo.Universal.Bindings
             }
             catch
             {
-                // no-op for now.
+                // A failed receive means the connection is gone, e.g. after the simulator quit;
+                // disposing lets the retry timer connect again.
+                Dispose();
             }
         }
 
