@@ -37,12 +37,17 @@ export LD_LIBRARY_PATH="$root/.run/lib${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export CALTANO_INPUT_FIFO="$run/input.fifo"
 export CALTANO_SIM_CONTROL="$run/sim/control"
 export CALTANO_SIM_LOG="$run/sim/sim.log"
-export CALTANO_UPDATE_URL="http://127.0.0.1:9/module/binding/latest"
+# The stand-in update server serves the releases the tests drop in its folder.
+export CALTANO_TEST_RELEASES="$run/releases"
+mkdir -p "$CALTANO_TEST_RELEASES"
+python3 "$root/stubs/update_server.py" "$CALTANO_TEST_RELEASES" 18765 2>"$run/update_server.log" &
+server=$!
+export CALTANO_UPDATE_URL="http://127.0.0.1:18765/module/binding/latest"
 export HOME="$run/home" XDG_CONFIG_HOME="$run/home/.config" TERM=xterm
 
 dotnet test --no-build -nologo "$root/tests/CaltaNo.Universal.Bindings.Tests.csproj" 2>&1 | tee "$run/test.log"
 status=${PIPESTATUS[0]}
-[ -n "$xvfb" ] && kill "$xvfb" 2>/dev/null
+kill "$server" $xvfb 2>/dev/null
 
 summary=$(grep -oE 'Failed: +[0-9]+, Passed: +[0-9]+' "$run/test.log" | tail -n 1)
 failed=$(echo "$summary" | grep -oE 'Failed: +[0-9]+' | grep -oE '[0-9]+')

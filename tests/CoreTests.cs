@@ -112,26 +112,35 @@ namespace CaltaNo.Universal.Bindings.Tests
             };
             var output = new StringBuilder();
             using var p = Process.Start(psi)!;
-            p.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
-            p.BeginOutputReadLine();
+            // Read as raw bytes: the terminal query below ends no line.
+            var reader = new Thread(() =>
+            {
+                int b;
+                while ((b = p.StandardOutput.BaseStream.ReadByte()) >= 0)
+                    lock (output) output.Append((char)b);
+            });
+            reader.Start();
             string Text() { lock (output) return output.ToString(); }
 
             if (keys.Length > 0)
             {
-                // Mono's console asks the terminal for the cursor position before the first key;
-                // the test answers as a terminal would.
-                Ui.WaitFor(() => Text().Contains("Press Ctrl+C"), "console program not ready", 20000);
-                Thread.Sleep(1000);
-                keys = "\u001b[1;1R" + keys;
-                p.StandardInput.BaseStream.Write(Encoding.ASCII.GetBytes(keys), 0, keys.Length);
-                p.StandardInput.BaseStream.Flush();
-                Thread.Sleep(1500);
+                // Keys are typed one at a time, as a person types; Mono's console reports only the
+                // first of several keys that arrive in one read until more input comes.
+                Ui.WaitFor(() => Text().Contains("\u001b[6n"), "console program not ready", 20000);
+                foreach (var key in keys)
+                {
+                    p.StandardInput.BaseStream.WriteByte((byte)key);
+                    p.StandardInput.BaseStream.Flush();
+                    Thread.Sleep(500);
+                }
+                Thread.Sleep(500);
                 p.Kill();
             }
             else
             {
                 Assert.True(p.WaitForExit(20000));
             }
+            reader.Join();
             p.WaitForExit();
             return Text();
         }
