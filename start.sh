@@ -56,7 +56,7 @@ Stand-in simulator:
   stop:                      rm $CALTANO_SIM_CONTROL
   written variables:         $CALTANO_SIM_LOG
 Stand-in update server: $CALTANO_UPDATE_URL
-  drop a release here:       $run/releases/CaltaNo.Universal.Bindings.<version>.zip
+  drop a release here:       $run/releases/CaltaNo.Universal.Bindings.<version>.zip (checked at start and every 5 minutes)
 Settings: ${XDG_CONFIG_HOME:-$HOME/.config}/CaltaNo/UniversalBindings/settings.json
 INFO
 

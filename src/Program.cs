@@ -14,6 +14,10 @@ namespace CaltaNo.Universal.Bindings
         {
             ApplicationConfiguration.Initialize();
 
+            // Installed before the splash thread makes the first control: Mono hands every await's
+            // continuation to the thread that made it, and MainForm's must run on this thread.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
             SimpleLog.Info("Program.Main entered");
             SimpleLog.Info("ApplicationConfiguration.Initialize complete");
 
