@@ -67,7 +67,6 @@ namespace CaltaNo.Universal.Bindings.Tests
             {
                 BindKey(f, "btnBindSteerOn", "F10");
                 SendUntil("key F10 down", Last(f), "Last: Master Reset -> L:GENERIC_LEAR_STEER_ON_PILOT_1=1 (DOWN)");
-                // Auto-repeat downs are dropped; the release writes 0.
                 SendUntil("key F10 up", Last(f), "Last: Master Reset -> L:GENERIC_LEAR_STEER_ON_PILOT_1=0 (UP)");
 
                 BindKey(f, "btnBindBatt1", "B");
@@ -143,13 +142,7 @@ namespace CaltaNo.Universal.Bindings.Tests
                 BindKey(f, "btnBindSteerOn", "F10");
                 SelectC414(f);
                 foreach (var (name, key) in new[] { ("Left Engine Starter", "F10"), ("Battery Switch", "B"), ("Left Fuel Pump Low", "L"), ("Left Fuel Pump High", "U") })
-                {
-                    var row = C414Row(f, name);
-                    row.bind.PerformClick();
-                    SendUntil($"key {key} down", row.binding, $"Bind: Key {key}");
-                    Send($"key {key} up");
-                }
-                Pump(100);
+                    BindC414Key(f, name, key);
 
                 // F10 is bound on both tabs; the C414 tab is selected, so its starter acts.
                 SendUntil("key F10 down", Last(f), "Last: C-414 Left Engine Starter -> L:TOGGLE_STARTER1=1");

@@ -63,10 +63,7 @@ namespace CaltaNo.Universal.Bindings.Tests
                 StartSim(C414);
                 WaitFor(() => LoadedTitle(f) == C414, "title change not received");
                 SelectC414(f);
-                var row = C414Row(f, "Battery Switch");
-                row.bind.PerformClick();
-                SendUntil("key B down", row.binding, "Bind: Key B");
-                Send("key B up");
+                BindC414Key(f, "Battery Switch", "B");
                 Press(f, "B", "Last: C-414 Battery Switch -> L:GENERIC_ELECTRICAL_Switch_Battery_Master_1=1");
 
                 WaitFor(() => SimWrites().Length == 6, "writes missing: " + string.Join(", ", SimWrites()));
@@ -95,10 +92,7 @@ namespace CaltaNo.Universal.Bindings.Tests
                 Assert.Empty(SimWrites());
 
                 SelectC414(f);
-                var row = C414Row(f, "Prop Sync Switch");
-                row.bind.PerformClick();
-                SendUntil("key P down", row.binding, "Bind: Key P");
-                Send("key P up");
+                BindC414Key(f, "Prop Sync Switch", "P");
                 Press(f, "P", "Last: C-414 Prop Sync Switch -> L:PHASE_SWITCH=1");
                 WaitFor(() => SimWrites().Contains("L:PHASE_SWITCH=1"));
             }

@@ -99,6 +99,18 @@ namespace CaltaNo.Universal.Bindings.Tests
             Pump(100);
         }
 
+        /// <summary>
+        /// Binds a C414 row to the key, as a user does; the C414 tab must be selected.
+        /// </summary>
+        public static void BindC414Key(MainForm f, string name, string key)
+        {
+            var row = C414Row(f, name);
+            row.bind.PerformClick();
+            SendUntil($"key {key} down", row.binding, $"Bind: Key {key}");
+            Send($"key {key} up");
+            Pump(100);
+        }
+
         public static void Press(MainForm f, string key, string expectedLast)
         {
             SendUntil($"key {key} down", Last(f), expectedLast);
