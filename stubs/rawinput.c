@@ -241,16 +241,6 @@ uint32_t GetRawInputDeviceInfo(uintptr_t device, uint32_t command, void *data, u
     return (uint32_t)-1;
 }
 
-uint32_t GetRawInputDeviceInfoW(uintptr_t device, uint32_t command, void *data, uint32_t *size)
-{
-    return GetRawInputDeviceInfo(device, command, data, size);
-}
-
-uint32_t GetRawInputDeviceInfoA(uintptr_t device, uint32_t command, void *data, uint32_t *size)
-{
-    return GetRawInputDeviceInfo(device, command, data, size);
-}
-
 static const PREPARSED *preparsed(const void *p)
 {
     return (p != NULL && memcmp(p, "STUB", 4) == 0) ? p : NULL;
