@@ -31,14 +31,17 @@ namespace CaltaNo.Universal.Bindings.Tests
             var f = Open();
             try
             {
+                // The check the form runs at start shows the link; a click downloads.
                 var link = Get<LinkLabel>(f, "lnkUpdateAvailable");
-                Await(f, "CheckForBindingUpdateAsync");
-                Assert.True(link.Visible);
+                WaitFor(() => link.Visible, "no update link");
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(link, new object[] { new LinkLabelLinkClickedEventArgs(link.Links[0]) });
+                var first = Path.Combine(Downloads, "CaltaNo.Universal.Bindings.1.9.0.zip");
+                WaitFor(() => File.Exists(first) && link.Enabled, "no download", 20000);
 
                 // Opening the Downloads folder afterwards fails under Debian's Mono 6.8 (its
                 // shell execute never reaches xdg-open), so the files are what is checked.
-                Await(f, "DownloadPendingUpdateAsync");
-                Assert.Equal("release 1.9.0", File.ReadAllText(Path.Combine(Downloads, "CaltaNo.Universal.Bindings.1.9.0.zip")));
+                Assert.Equal("release 1.9.0", File.ReadAllText(first));
                 Await(f, "DownloadPendingUpdateAsync");
                 Assert.Equal("release 1.9.0", File.ReadAllText(Path.Combine(Downloads, "CaltaNo.Universal.Bindings.1.9.0 (1).zip")));
 
