@@ -203,11 +203,10 @@ int32_t SimConnect_SetDataOnSimObject(CLIENT *c, uint32_t define, uint32_t objec
         int i = 0;
         while (i < var_count && strcmp(vars[i].name, d->name) != 0)
             i++;
-        if (i < MAX_VARS) {
-            if (i == var_count++)
-                strcpy(vars[i].name, d->name);
+        if (i == var_count && var_count < MAX_VARS)
+            strcpy(vars[var_count++].name, d->name);
+        if (i < var_count)
             vars[i].value = value;
-        }
         const char *path = getenv("CALTANO_SIM_LOG");
         FILE *log = (path && *path) ? fopen(path, "a") : NULL;
         if (log != NULL) {
