@@ -63,7 +63,6 @@ namespace CaltaNo.Universal.Bindings
                 return;
 
             hSimConnect = handle;
-            AircraftTitle = string.Empty;
 
             // The title is sent once a second, and only when it changed.
             SimConnect_AddToDataDefinition(hSimConnect, TitleDefinitionId, "TITLE", null, SIMCONNECT_DATATYPE_STRING256, 0f, SIMCONNECT_UNUSED);
