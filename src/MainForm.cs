@@ -1738,6 +1738,8 @@ public sealed class MainForm : Form
     private void BeginCapture(CaptureTarget target)
     {
         capture = target;
+        // Clearing a pending C-414 capture makes EndCapture bind the Lear target.
+        c414CaptureKey = null;
         capturePriming = true;
         lblLast.Text = target switch
         {
