@@ -1,12 +1,15 @@
 namespace CaltaNo.Universal.Bindings
 {
     /// <summary>
-    /// Fixed locations for config, logs, backups and releases under one work root.
+    /// Fixed locations for config, logs, backups and releases under one work root in the user's
+    /// documents.
     /// </summary>
     internal static class Paths
     {
-        public static readonly string WorkRoot =
-            @"C:\Users\Caltano\Documents\CALTANO APP\UNIVERSAL BINDINGS WORK FOLDER";
+        public static readonly string WorkRoot = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+            "CALTANO APP",
+            "UNIVERSAL BINDINGS WORK FOLDER");
 
         public static string ConfigDir => Path.Combine(WorkRoot, "Config");
         public static string LogsDir => Path.Combine(WorkRoot, "Logs");

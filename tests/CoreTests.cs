@@ -95,16 +95,22 @@ namespace CaltaNo.Universal.Bindings.Tests
 
             output = RunConsole("missing.json", "");
             Assert.Contains("bindings.json not found: missing.json", output);
+
+            // With no file named, the work folder's copy in the user's documents is read.
+            output = RunConsole(null, "");
+            var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            Assert.Contains("bindings.json not found: " + Path.Combine(documents, "CALTANO APP", "UNIVERSAL BINDINGS WORK FOLDER", "Config", "bindings.json"), output);
         }
 
         /// <summary>
         /// Runs the console program in a pseudo-terminal, types keys once it is ready, and returns
         /// what it printed.
         /// </summary>
-        private static string RunConsole(string bindings, string keys)
+        private static string RunConsole(string? bindings, string keys)
         {
             var exe = Path.Combine(AppContext.BaseDirectory, "CaltaNo.Universal.Bindings.App.exe");
-            var psi = new ProcessStartInfo("script", $"-qfec \"mono '{exe}' '{bindings}'\" /dev/null")
+            var args = bindings == null ? "" : $" '{bindings}'";
+            var psi = new ProcessStartInfo("script", $"-qfec \"mono '{exe}'{args}\" /dev/null")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
