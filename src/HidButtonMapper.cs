@@ -34,7 +34,7 @@ namespace CaltaNo.Universal.Bindings
             var map = _maps[device];
             ushort usagePage = 0x09;
             // The buffer is sized from MaxUsageCount; if more buttons are down than it holds, the
-            // call fails and an empty set is returned.
+            // call fails and the last read's set is returned.
             ushort[] usages = new ushort[map.MaxUsageCount];
             uint usageLength = (uint)usages.Length;
 
@@ -47,6 +47,11 @@ namespace CaltaNo.Universal.Bindings
                 map.PreparsedData,
                 report,
                 report.Length);
+
+            // A failed read (such as a report with another report ID) leaves the buttons as the
+            // last read found them, so held buttons do not look released.
+            if (status != HidInterop.HIDP_STATUS_SUCCESS)
+                return new HashSet<int>(map.LastDown);
 
             var result = new HashSet<int>();
 
@@ -68,12 +73,16 @@ namespace CaltaNo.Universal.Bindings
                 }
             }
 
+            map.LastDown = result;
             return result;
         }
 
+        /// <summary>
+        /// A map built without preparsed data is built again on the next call.
+        /// </summary>
         private void Ensure(nint device)
         {
-            if (_maps.ContainsKey(device))
+            if (_maps.TryGetValue(device, out var known) && known.PreparsedData != IntPtr.Zero)
                 return;
 
             _maps[device] = DeviceMap.Create(device);
@@ -89,6 +98,7 @@ namespace CaltaNo.Universal.Bindings
             public Dictionary<ushort, int> UsageToButton { get; private set; } = new();
             public int MaxButton { get; private set; }
             public int MaxUsageCount { get; private set; }
+            public HashSet<int> LastDown { get; set; } = new();
 
             public static DeviceMap Create(nint device)
             {

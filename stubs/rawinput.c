@@ -4,6 +4,8 @@
  *   key F10 down | key F10 up          a key (A-Z, 0-9, F1-F24, SPACE, ENTER, ESC, TAB, arrows)
  *   joy 044F:B10A 3 7                  that joystick now has buttons 3 and 7 down (1..32)
  *   joy 044F:B10A                      that joystick with every button released
+ *   joy 044F:B10A #2                   a report with ID 2, which holds no buttons (as a device's
+ *                                      other reports, such as axes or status, do)
  * Each line becomes one raw input, posted to the registered window as WM_INPUT. */
 #include <ctype.h>
 #include <pthread.h>
@@ -21,9 +23,10 @@
 #define HIDP_STATUS_SUCCESS 0x00110000
 #define HIDP_STATUS_USAGE_NOT_FOUND ((int)0xC0110004)
 #define HIDP_STATUS_BUFFER_TOO_SMALL ((int)0xC0110007)
+#define HIDP_STATUS_INCOMPATIBLE_REPORT_ID ((int)0xC011000A)
 
 #define BUTTONS 32
-#define REPORT_LEN (1 + BUTTONS / 8)   /* report id 0, then the button bits */
+#define REPORT_LEN (1 + BUTTONS / 8)   /* report id (0 for buttons), then the button bits */
 #define KEYBOARD_HANDLE 0x100
 #define JOY_HANDLE_BASE 0x200
 #define MAX_JOYS 16
@@ -115,7 +118,9 @@ static uintptr_t joy_input(const char *id, char *buttons)
     unsigned char report[REPORT_LEN] = {0};
     for (char *b = strtok(buttons, " \t\r\n"); b != NULL; b = strtok(NULL, " \t\r\n")) {
         int n = atoi(b);
-        if (n >= 1 && n <= BUTTONS)
+        if (b[0] == '#')
+            report[0] = (unsigned char)atoi(b + 1);
+        else if (n >= 1 && n <= BUTTONS)
             report[1 + (n - 1) / 8] |= (unsigned char)(1 << ((n - 1) % 8));
     }
 
@@ -291,6 +296,8 @@ int HidP_GetUsages(uint16_t reportType, uint16_t usagePage, uint16_t linkCollect
     const PREPARSED *p = preparsed(pre);
     if (p == NULL || reportType != 0 || usagePage != 0x09 || reportLength < p->reportLength)
         return HIDP_STATUS_USAGE_NOT_FOUND;
+    if (report[0] != 0)
+        return HIDP_STATUS_INCOMPATIBLE_REPORT_ID;
 
     uint32_t count = 0;
     for (int b = 0; b < p->buttons; b++)
