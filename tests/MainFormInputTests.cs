@@ -55,6 +55,13 @@ namespace CaltaNo.Universal.Bindings.Tests
                 Send("key H up");
                 row.clear.PerformClick();
                 Assert.Equal("Bind: Unbound", row.binding.Text);
+
+                // A Lear Bind clicked while a C414 Bind waits for input takes the input.
+                row.bind.PerformClick();
+                Get<TabControl>(f, "aircraftTabs").SelectedIndex = 0;
+                BindKey(f, "btnBindSteerOn", "K");
+                Assert.Equal("Bind: Key K", label.Text);
+                Assert.Equal("Bind: Unbound", row.binding.Text);
             }
             finally { Close(f); }
         }
@@ -106,6 +113,11 @@ namespace CaltaNo.Universal.Bindings.Tests
                 SendUntil("joy 1111:2222 3", Get<Label>(f, "lblSteerOnBinding"), "Bind: PID2222 Button 3");
                 SendUntil("joy 1111:2222", Last(f), "Last: Master Reset -> L:GENERIC_LEAR_STEER_ON_PILOT_1=0 (UP)");
                 SendUntil("joy 1111:2222 3", Last(f), "Last: Master Reset -> L:GENERIC_LEAR_STEER_ON_PILOT_1=1 (DOWN)");
+                // A report with another ID holds no buttons; button 3 stays held.
+                Last(f).Text = "";
+                Send("joy 1111:2222 #2");
+                Pump(500);
+                Assert.Equal("", Last(f).Text);
                 SendUntil("joy 1111:2222 2 3", Last(f), "Raw: PID2222 Button 2 DOWN (no match)");
                 // Only the lowest released button is reported as an edge; button 3 is released by
                 // the held-button check after it.
