@@ -82,9 +82,9 @@ namespace CaltaNo.Universal.Bindings
 
             nint ptr = Marshal.AllocHGlobal((int)size);
             uint got = GetRawInputDeviceInfo(device, RIDI_PREPARSEDDATA, ptr, ref size);
-            // A zero result means nothing was copied, so the buffer is released here instead of
-            // being handed out.
-            if (got == 0)
+            // A zero or all-ones (error) result means nothing was copied, so the buffer is released
+            // here instead of being handed out.
+            if (got == 0 || got == uint.MaxValue)
             {
                 Marshal.FreeHGlobal(ptr);
                 return IntPtr.Zero;
@@ -207,12 +207,13 @@ namespace CaltaNo.Universal.Bindings
 
             /// <summary>
             /// Reserved blocks and the one-byte Reserved above keep BitSize, ReportCount and Union
-            /// at their native offsets.
+            /// at their native offsets; Reserved3 covers the six 32-bit unit and logical/physical
+            /// range fields.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 5)]
             public ushort[] Reserved2;
 
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 4)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6)]
             public uint[] Reserved3;
 
             public HIDP_VALUE_CAPS_UNION Union;

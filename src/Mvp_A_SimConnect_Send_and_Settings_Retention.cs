@@ -638,7 +638,7 @@ namespace CaltaNo.Universal.Bindings
 
                 if (info.Preparsed != IntPtr.Zero)
                 {
-                    HidD_FreePreparsedData(info.Preparsed);
+                    Marshal.FreeHGlobal(info.Preparsed);
                     info.Preparsed = IntPtr.Zero;
                 }
 
@@ -708,14 +708,17 @@ namespace CaltaNo.Universal.Bindings
                     return true;
 
                 info = new DeviceInfo();
-                if (!HidD_GetPreparsedData(hDevice, out IntPtr pre) || pre == IntPtr.Zero)
+                // hDevice is a raw-input handle, not an opened device file, so the preparsed data
+                // comes from GetRawInputDeviceInfo and is freed with Marshal.FreeHGlobal.
+                IntPtr pre = HidInterop.GetPreparsedData(hDevice);
+                if (pre == IntPtr.Zero)
                     return false;
 
                 info.Preparsed = pre;
                 // Preparsed data is freed here because this failure path does not reach the cache.
                 if (HidP_GetCaps(pre, out HIDP_CAPS caps) != HIDP_STATUS_SUCCESS)
                 {
-                    HidD_FreePreparsedData(pre);
+                    Marshal.FreeHGlobal(pre);
                     return false;
                 }
 
