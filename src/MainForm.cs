@@ -348,13 +348,12 @@ public sealed class MainForm : Form
         ShowInTaskbar = true;
         BuildUI();
 
-        var s = _settingsStore.LoadOrDefault(out var loadJson);
-        _settings = s;
+        _settings = _settingsStore.LoadOrDefault(out var loadMessage);
 
         ApplySettingsToUi(_settings);
         ApplyBindingsFromSettings(_settings);
 
-        lblLast.Text = loadJson;
+        lblLast.Text = loadMessage;
 
         RefreshSimStatus();
         RefreshPreview();
@@ -457,11 +456,11 @@ public sealed class MainForm : Form
             RefreshSimStatus();
         }
 
-        if (m.Msg == 0x00FF) // WM_INPUT
+        if (m.Msg == RawInputInterop.WM_INPUT)
         {
             // Errors in input parsing are swallowed so a malformed packet does not crash the
             // message loop.
-            try { ProcessRawInput((IntPtr)m.LParam); } catch { }
+            try { ProcessRawInput(m.LParam); } catch { }
         }
 
         base.WndProc(ref m);
@@ -476,7 +475,7 @@ public sealed class MainForm : Form
         CaptureUiToSettings(_settings);
         CaptureBindingsToSettings(_settings);
 
-        var ok = _settingsStore.Save(_settings, out var saveJson);
+        _settingsStore.Save(_settings, out var saveMessage);
 
         // The save result is shown only if the label still holds load text, so a capture or error
         // message is not overwritten at close.
@@ -484,7 +483,7 @@ public sealed class MainForm : Form
             lblLast.Text.StartsWith("Loaded", StringComparison.OrdinalIgnoreCase) ||
             lblLast.Text.StartsWith("No previous", StringComparison.OrdinalIgnoreCase))
         {
-            lblLast.Text = saveJson;
+            lblLast.Text = saveMessage;
         }
     }
 
@@ -2839,11 +2838,9 @@ public sealed class MainForm : Form
             if (capture != CaptureTarget.None || c414CaptureKey != null)
             {
                 // Try to capture immediately. If nothing is captured, keep capture open but prime state.
-                if (captureDetector.TryCapture(device, report, out var capturedEarly))
+                if (captureDetector.TryCapture(device, report, out var earlyText))
                 {
-                    var earlyText = capturedEarly;
-
-                    // If capturedEarly is a "Joystick Button N" pattern, compress using stable device token
+                    // If earlyText is a "Joystick Button N" pattern, compress using stable device token
                     if (earlyText.StartsWith("Joystick Button ", StringComparison.OrdinalIgnoreCase))
                     {
                         var sEarly = earlyText.Substring("Joystick Button ".Length).Trim();
@@ -2868,11 +2865,9 @@ public sealed class MainForm : Form
         // Capture mode: accept whatever the capture detector reports
         if (capture != CaptureTarget.None || c414CaptureKey != null)
         {
-            if (captureDetector.TryCapture(device, report, out var captured))
+            if (captureDetector.TryCapture(device, report, out var capturedText))
             {
-                var capturedText = captured;
-
-                // If captured is a button edge string ("Joystick Button N"), compress device into stable token
+                // If capturedText is a button edge string ("Joystick Button N"), compress device into stable token
                 if (capturedText.StartsWith("Joystick Button ", StringComparison.OrdinalIgnoreCase))
                 {
                     var s = capturedText.Substring("Joystick Button ".Length).Trim();
@@ -3445,8 +3440,7 @@ public sealed class MainForm : Form
 
     private bool IsLoadedAircraftAllowed(AircraftFamily aircraftFamily, out string loadedTitle, out string expectedPrefix)
     {
-        var expected = aircraftFamily == AircraftFamily.Lear35A ? AIRCRAFT_PREFIX_LEAR : AIRCRAFT_PREFIX_C414;
-        expectedPrefix = expected;
+        expectedPrefix = aircraftFamily == AircraftFamily.Lear35A ? AIRCRAFT_PREFIX_LEAR : AIRCRAFT_PREFIX_C414;
         loadedTitle = string.Empty;
 
         // If neither bridge exposes a title, writes are allowed rather than blocked.
@@ -3458,7 +3452,7 @@ public sealed class MainForm : Form
         if (aircraftFamily == AircraftFamily.C414Chancellor)
             return loadedTitle.Contains(AIRCRAFT_PREFIX_C414, StringComparison.OrdinalIgnoreCase);
 
-        return loadedTitle.StartsWith(expected, StringComparison.OrdinalIgnoreCase);
+        return loadedTitle.StartsWith(expectedPrefix, StringComparison.OrdinalIgnoreCase);
     }
 
     private bool TryGetLoadedAircraftTitle(out string title)
