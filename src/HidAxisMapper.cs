@@ -141,8 +141,7 @@ namespace CaltaNo.Universal.Bindings
                 if (map.PreparsedData == IntPtr.Zero)
                     return map;
 
-                var caps = new HidInterop.HIDP_CAPS();
-                if (HidInterop.HidP_GetCaps(map.PreparsedData, out caps) != HidInterop.HIDP_STATUS_SUCCESS || caps.NumberInputValueCaps == 0)
+                if (HidInterop.HidP_GetCaps(map.PreparsedData, out var caps) != HidInterop.HIDP_STATUS_SUCCESS || caps.NumberInputValueCaps == 0)
                     return map;
 
                 // The value caps count is passed by reference and may come back smaller, so the

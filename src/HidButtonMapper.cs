@@ -68,7 +68,7 @@ namespace CaltaNo.Universal.Bindings
                     {
                         // A usage with no mapping is kept under its raw usage number so the press
                         // is still visible.
-                        result.Add((int)usage);
+                        result.Add(usage);
                     }
                 }
             }
@@ -117,8 +117,7 @@ namespace CaltaNo.Universal.Bindings
                     return map;
                 }
 
-                var caps = new HidInterop.HIDP_CAPS();
-                int capsStatus = HidInterop.HidP_GetCaps(map.PreparsedData, out caps);
+                int capsStatus = HidInterop.HidP_GetCaps(map.PreparsedData, out var caps);
 
                 if (capsStatus != HidInterop.HIDP_STATUS_SUCCESS)
                 {
