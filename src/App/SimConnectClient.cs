@@ -10,7 +10,6 @@ namespace CaltaNo.Universal.Bindings.App
     {
         public SimConnectClient()
         {
-            // Stub is fine for this MVP version.
             Console.WriteLine("[SimConnect] (stub) ready. (Real SimConnect not yet wired)");
         }
 
